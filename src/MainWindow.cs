@@ -39,7 +39,7 @@ namespace Nightfall;
 
 public sealed class MainWindow : Window
 {
-        private const string ApiUrl = "https://regions.example/dropship/ips.json";
+        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("NIGHTFALL_REGIONS_URL") ?? "https://regions.example/dropship/ips.json";
     private const string Prefix = "Nightfall-Temp-"; private static readonly System.Windows.Media.Color Ink=System.Windows.Media.Color.FromRgb(5,5,7),Panel=System.Windows.Media.Color.FromRgb(16,16,20),Muted=System.Windows.Media.Color.FromRgb(154,154,164),White=System.Windows.Media.Color.FromRgb(244,244,248),Purple=System.Windows.Media.Color.FromRgb(176,105,255);
     private readonly Grid root = new Grid(), content=new Grid();
     private readonly Canvas snow=new Canvas();
