@@ -323,16 +323,17 @@ public sealed class MainWindow : Window
         // operation holds the gate. ActivateOverwatch then takes the gate itself.
         var clear=Button("REMOVE OVERWATCH BLOCKS",false);clear.Margin=new Thickness(0,10,0,0);clear.Click+=async(_,_)=>{if(closing||firewallGate.CurrentCount==0)return;foreach(var c in owChecks.Values)c.IsChecked=false;await ActivateOverwatch();};left.Children.Add(clear);
         var right=new StackPanel{Margin=new Thickness(24,15,0,0)};right.Children.Add(LabelText("REGIONS",11,Muted,true));
-        var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Disabled,MaxHeight=500,Margin=new Thickness(0,10,0,0)};owList=new WrapPanel();scroll.Content=owList;right.Children.Add(scroll);
+        var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,MaxHeight=500,Margin=new Thickness(0,10,0,0)};var list=owList=new WrapPanel();scroll.Content=list;right.Children.Add(scroll);
         Grid.SetColumn(right,1);layout.Children.Add(right);layout.Children.Add(left);Grid.SetRow(layout,1);page.Children.Add(layout);
         SetPage(page,"overwatch-wallpaper.png");Status("Loading server regions…");
-        try{var response=await http.GetStringAsync(ApiUrl);using var doc=JsonDocument.Parse(response);var regions=doc.RootElement.GetProperty("servers").GetProperty("overwatch");
+        // A later visit replaces owList, so a load that finishes after it leaves that page's regions alone.
+        try{var response=await http.GetStringAsync(ApiUrl);if(owList!=list)return;using var doc=JsonDocument.Parse(response);var regions=doc.RootElement.GetProperty("servers").GetProperty("overwatch");
             // Regions are keyed by "bit" when present, otherwise by the title, so two untitled or
             // duplicate keys overwrite each other in all three dictionaries. A missing "block"
             // becomes an empty string, which later parses to no addresses.
             foreach(var region in regions.EnumerateArray()){var title=region.GetProperty("title").GetString()??"Unknown";var bit=region.TryGetProperty("bit",out var b)?b.ToString():title;var block=region.TryGetProperty("block",out var bl)?bl.GetString()??"":"";owAddresses[bit]=block;owNames[bit]=title;var check=new CheckBox{Content=title,IsChecked=true,Foreground=new SolidColorBrush(White),FontSize=14,Margin=new Thickness(0),VerticalContentAlignment=VerticalAlignment.Center};var item=new Border{Width=245,Height=64,Margin=new Thickness(0,0,8,8),Padding=new Thickness(16,12,14,12),CornerRadius=new CornerRadius(12),Background=new SolidColorBrush(System.Windows.Media.Color.FromArgb(215,13,13,16)),BorderBrush=new SolidColorBrush(System.Windows.Media.Color.FromRgb(52,52,59)),BorderThickness=new Thickness(1),Child=check};owChecks[bit]=check;owList.Children.Add(item);}
             mena.IsEnabled=owChecks.Count>0;action.IsEnabled=owChecks.Count>0;Status($"Loaded {owChecks.Count} server regions");
-        }catch(Exception ex){Status("Couldn’t load Dropship regions: "+ex.Message);owList.Children.Add(LabelText("Check your connection and reopen this page.",12,Muted));}
+        }catch(Exception ex){if(owList!=list)return;Status("Couldn’t load Dropship regions: "+ex.Message);owList.Children.Add(LabelText("Check your connection and reopen this page.",12,Muted));}
     }
 
     private async Task<bool> ActivateOverwatch()
