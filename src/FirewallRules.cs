@@ -61,8 +61,8 @@ static class FirewallRules {
 					if (!found) break;
 					try { policy.Rules.Remove(name); } catch { return false; }
 				}
-			foreach (dynamic _ in (System.Collections.IEnumerable)policy.Rules)
-				if (((string)_.Name).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+			foreach (dynamic rule in (System.Collections.IEnumerable)policy.Rules)
+				if (((string)rule.Name).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 					return false;
 			return true;
 		} catch {
