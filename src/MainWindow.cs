@@ -122,7 +122,7 @@ public sealed class MainWindow : Window
     {
         content.Children.Clear();
         // The wallpaper sits under a translucent black layer so the page text stays readable.
-        if(image!=null){var wallpaper=new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/"+image)),Stretch=Stretch.UniformToFill,Opacity=.47};wallpaper.Opacity=.47;content.Children.Add(wallpaper);content.Children.Add(new Border{Background=new SolidColorBrush(System.Windows.Media.Color.FromArgb(150,0,0,0))});}
+        if(image!=null){var wallpaper=new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/"+image)),Stretch=Stretch.UniformToFill,Opacity=.47};content.Children.Add(wallpaper);content.Children.Add(new Border{Background=new SolidColorBrush(System.Windows.Media.Color.FromArgb(150,0,0,0))});}
         content.Children.Add(page);
     }
     private void Home()
@@ -183,7 +183,7 @@ public sealed class MainWindow : Window
     {
         var border=new Border{Height=300,Margin=new Thickness(9),CornerRadius=new CornerRadius(18),BorderThickness=new Thickness(1),BorderBrush=new SolidColorBrush(System.Windows.Media.Color.FromRgb(53,53,60)),Background=new SolidColorBrush(System.Windows.Media.Color.FromRgb(12,12,14)),ClipToBounds=true,Cursor=Cursors.Hand};
         var panel=new Grid();
-        var wall=new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/"+image)),Stretch=Stretch.UniformToFill,Opacity=.53}; wall.Opacity=.53; panel.Children.Add(wall);
+        var wall=new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/"+image)),Stretch=Stretch.UniformToFill,Opacity=.53}; panel.Children.Add(wall);
         panel.Children.Add(new Border{Background=new System.Windows.Media.LinearGradientBrush(System.Windows.Media.Color.FromArgb(20,0,0,0),System.Windows.Media.Color.FromArgb(235,0,0,0),90)});
         var icon=new Border{Width=72,Height=72,CornerRadius=new CornerRadius(14),Background=new SolidColorBrush(Ink),BorderBrush=new SolidColorBrush(System.Windows.Media.Color.FromArgb(110,accent.R,accent.G,accent.B)),BorderThickness=new Thickness(1),HorizontalAlignment=HorizontalAlignment.Left,VerticalAlignment=VerticalAlignment.Top,Margin=new Thickness(23)};
         icon.Child=new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/"+logo)),Width=64,Height=64,Stretch=System.Windows.Media.Stretch.Uniform,Margin=new Thickness(3)}; panel.Children.Add(icon);
@@ -381,7 +381,7 @@ public sealed class MainWindow : Window
         }
         finally{button.IsEnabled=true;UpdateBlockButtons();}
     }
-    private static List<string> ParseAddresses(string raw){var seen=new List<string>();foreach(var part in raw.Split(new[]{'\r','\n',',',';',' ','\t'},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries)){var value=part.Trim();if(IPAddress.TryParse(value,out _)){seen.Add(value);continue;}try{_=IPNetwork.Parse(value);seen.Add(value);}catch(FormatException){}}return seen.Distinct().ToList();}
+    private static List<string> ParseAddresses(string raw){var seen=new List<string>();foreach(var part in raw.Split(new[]{'\r','\n',',',';',' ','\t'},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries)){if(IPAddress.TryParse(part,out _)){seen.Add(part);continue;}try{_=IPNetwork.Parse(part);seen.Add(part);}catch(FormatException){}}return seen.Distinct().ToList();}
     /// <summary>
     /// Every character other than a letter, digit or hyphen becomes an underscore, so a region key
     /// can be used inside a rule name. For example "EU West" becomes "EU_West".
