@@ -428,7 +428,7 @@ public sealed class MainWindow : Window
     }
     private static void Paint(Button? button,bool active,System.Windows.Media.Color color)
     {
-        if(button==null)return;button.Background=new SolidColorBrush(active?color:System.Windows.Media.Color.FromRgb(16,16,20));button.Foreground=new SolidColorBrush(active?Ink:White);
+        if(button==null)return;button.Background=new SolidColorBrush(active?color:Panel);button.Foreground=new SolidColorBrush(active?Ink:White);
     }
     
     private void Burst(Button button,System.Windows.Media.Color color)
@@ -454,7 +454,7 @@ public sealed class MainWindow : Window
     private Button Button(string text,bool primary,System.Windows.Media.Color? accent=null)
     {
         var color=accent ?? (primary?Purple:System.Windows.Media.Color.FromRgb(58,58,65));
-        var button=new Button{Content=text,Height=primary?50:42,Padding=new Thickness(20,0,20,0),FontSize=12,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(White),Background=new SolidColorBrush(System.Windows.Media.Color.FromRgb(16,16,20)),BorderBrush=new SolidColorBrush(color),BorderThickness=new Thickness(1),HorizontalAlignment=HorizontalAlignment.Left,RenderTransformOrigin=new Point(.5,.5),RenderTransform=new ScaleTransform(1,1)};
+        var button=new Button{Content=text,Height=primary?50:42,Padding=new Thickness(20,0,20,0),FontSize=12,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(White),Background=new SolidColorBrush(Panel),BorderBrush=new SolidColorBrush(color),BorderThickness=new Thickness(1),HorizontalAlignment=HorizontalAlignment.Left,RenderTransformOrigin=new Point(.5,.5),RenderTransform=new ScaleTransform(1,1)};
         var template=new FrameworkElementFactory(typeof(Border));
         template.SetValue(Border.CornerRadiusProperty,new CornerRadius(7));
         template.SetBinding(Border.BackgroundProperty,new Binding("Background"){RelativeSource=RelativeSource.TemplatedParent});
