@@ -207,12 +207,12 @@ public sealed class MainWindow : Window
         // list when the page is reopened.
         addressBox = new TextBox{AcceptsReturn=true,Height=108,Text="34.164.0.0/16\n34.165.0.0/16\n35.252.0.0/16",FontSize=13,Foreground=new SolidColorBrush(White),Background=new SolidColorBrush(System.Windows.Media.Color.FromRgb(8,8,10)),BorderBrush=new SolidColorBrush(System.Windows.Media.Color.FromRgb(50,50,58)),BorderThickness=new Thickness(1),Padding=new Thickness(12),VerticalScrollBarVisibility=ScrollBarVisibility.Auto,TextWrapping=TextWrapping.Wrap}; addressBox.ToolTip="Paste server IP addresses or CIDR ranges, one per line"; p.Children.Add(addressBox);
         var row=new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,14,0,0)};
-        var paste=Button("PASTE ADDRESSES",false); paste.Click+=(_,_)=>{if(Clipboard.ContainsText())addressBox.Text=Clipboard.GetText();}; row.Children.Add(paste);
+        var paste=ActionButton("PASTE ADDRESSES",false); paste.Click+=(_,_)=>{if(Clipboard.ContainsText())addressBox.Text=Clipboard.GetText();}; row.Children.Add(paste);
         p.Children.Add(row);
         left.Children.Add(panel);
         left.Children.Add(LabelText("3 ME6 address ranges are preloaded from your list. You can edit them before activating.",11,System.Windows.Media.Color.FromRgb(240,190,128),false,TextAlignment.Left,new Thickness(0,12,0,0)));
-        var apply = Button("ACTIVATE TEMPORARY BLOCK",true,Purple);rocketApplyButton=apply; apply.Margin=new Thickness(0,21,0,0); apply.Click+=async(_,_)=>await ActivateRocket(); left.Children.Add(apply);
-        var remove = Button("REMOVE ME6 BLOCK",false); remove.Margin=new Thickness(0,10,0,0); remove.Click+=async(_,_)=>{me6Check.IsChecked=false;await ActivateRocket();}; left.Children.Add(remove);
+        var apply = ActionButton("ACTIVATE TEMPORARY BLOCK",true,Purple);rocketApplyButton=apply; apply.Margin=new Thickness(0,21,0,0); apply.Click+=async(_,_)=>await ActivateRocket(); left.Children.Add(apply);
+        var remove = ActionButton("REMOVE ME6 BLOCK",false); remove.Margin=new Thickness(0,10,0,0); remove.Click+=async(_,_)=>{me6Check.IsChecked=false;await ActivateRocket();}; left.Children.Add(remove);
         Grid.SetRow(left,1);root.Children.Add(left);SetPage(root,"rocket-league-wallpaper.png");
     }
     private async Task ActivateRocket()
@@ -297,14 +297,14 @@ public sealed class MainWindow : Window
     }
     private Grid NewGameShell(string title,string eyebrow,string image)
     {
-        // actionButtons tracks only the buttons of the page now on screen, since Button() adds to
-        // this list. It is cleared before the new page creates its buttons.
+        // actionButtons tracks only the buttons of the page now on screen, since ActionButton() adds
+        // to this list. It is cleared before the new page creates its buttons.
         actionButtons.Clear();
         var root=new Grid{Margin=new Thickness(0)}; root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto}); root.RowDefinitions.Add(new RowDefinition()); root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
-        var head=new DockPanel{Margin=new Thickness(48,28,48,0)}; var back=Button("←  ALL GAMES",false);back.Click+=(_,_)=>Home();DockPanel.SetDock(back,Dock.Left);head.Children.Add(back); var page=LabelText(title,12,White,true);page.HorizontalAlignment=HorizontalAlignment.Right;DockPanel.SetDock(page,Dock.Right);head.Children.Add(page);Grid.SetRow(head,0);root.Children.Add(head);
+        var head=new DockPanel{Margin=new Thickness(48,28,48,0)}; var back=ActionButton("←  ALL GAMES",false);back.Click+=(_,_)=>Home();DockPanel.SetDock(back,Dock.Left);head.Children.Add(back); var page=LabelText(title,12,White,true);page.HorizontalAlignment=HorizontalAlignment.Right;DockPanel.SetDock(page,Dock.Right);head.Children.Add(page);Grid.SetRow(head,0);root.Children.Add(head);
         // The status field is replaced by each new shell, so Status writes to the footer of the
         // current page.
-        var foot=new Grid{Margin=new Thickness(48,0,48,23)};foot.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});foot.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});foot.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});status=LabelText("READY",10,Muted,true);Grid.SetColumn(status,0);foot.Children.Add(status);var privacy=LabelText("TEMPORARY FILTER · CLEARS WHEN GAME CLOSES",10,Muted);privacy.HorizontalAlignment=HorizontalAlignment.Center;Grid.SetColumn(privacy,1);foot.Children.Add(privacy);Grid.SetRow(foot,2);root.Children.Add(foot);
+        var foot=new Grid{Margin=new Thickness(48,0,48,23)};foot.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});foot.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});foot.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});status=LabelText("READY",10,Muted,true);Grid.SetColumn(status,0);foot.Children.Add(status);var notice=LabelText("TEMPORARY FILTER · CLEARS WHEN GAME CLOSES",10,Muted);notice.HorizontalAlignment=HorizontalAlignment.Center;Grid.SetColumn(notice,1);foot.Children.Add(notice);Grid.SetRow(foot,2);root.Children.Add(foot);
         return root;
     }
     private async void OverwatchPage()
@@ -317,11 +317,11 @@ public sealed class MainWindow : Window
         var left=new StackPanel{VerticalAlignment=VerticalAlignment.Center,MaxWidth=620};
         left.Children.Add(LabelText("OVERWATCH 2",10,System.Windows.Media.Color.FromRgb(240,145,67),true));left.Children.Add(LabelText("Pick the regions\nyou want to avoid.",35,White,true,TextAlignment.Left,new Thickness(0,8,0,10)));
         left.Children.Add(LabelText("Checked regions are blocked. Uncheck a region to allow it. All regions start selected.",14,Muted,false,TextAlignment.Left,new Thickness(0,0,0,21)));
-        var action=Button("APPLY SELECTED BLOCKS",true,System.Windows.Media.Color.FromRgb(240,145,67));owApplyButton=action;action.IsEnabled=false;action.Click+=async(_,_)=>await ActivateOverwatch();left.Children.Add(action);
-        var mena=Button("BLOCK MENA SERVERS",false,System.Windows.Media.Color.FromRgb(240,145,67));owMenaButton=mena;mena.Margin=new Thickness(0,10,0,0);mena.IsEnabled=false;mena.Click+=async(_,_)=>await ActivateMenaPreset(mena);left.Children.Add(mena);
+        var action=ActionButton("APPLY SELECTED BLOCKS",true,System.Windows.Media.Color.FromRgb(240,145,67));owApplyButton=action;action.IsEnabled=false;action.Click+=async(_,_)=>await ActivateOverwatch();left.Children.Add(action);
+        var mena=ActionButton("BLOCK MENA SERVERS",false,System.Windows.Media.Color.FromRgb(240,145,67));owMenaButton=mena;mena.Margin=new Thickness(0,10,0,0);mena.IsEnabled=false;mena.Click+=async(_,_)=>await ActivateMenaPreset(mena);left.Children.Add(mena);
         // CurrentCount is read instead of taken, so the checkboxes are not cleared while another
         // operation holds the gate. ActivateOverwatch then takes the gate itself.
-        var clear=Button("REMOVE OVERWATCH BLOCKS",false);clear.Margin=new Thickness(0,10,0,0);clear.Click+=async(_,_)=>{if(closing||firewallGate.CurrentCount==0)return;foreach(var c in owChecks.Values)c.IsChecked=false;await ActivateOverwatch();};left.Children.Add(clear);
+        var clear=ActionButton("REMOVE OVERWATCH BLOCKS",false);clear.Margin=new Thickness(0,10,0,0);clear.Click+=async(_,_)=>{if(closing||firewallGate.CurrentCount==0)return;foreach(var c in owChecks.Values)c.IsChecked=false;await ActivateOverwatch();};left.Children.Add(clear);
         var right=new StackPanel{Margin=new Thickness(24,15,0,0)};right.Children.Add(LabelText("REGIONS",11,Muted,true));
         var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,MaxHeight=500,Margin=new Thickness(0,10,0,0)};var list=owList=new WrapPanel();scroll.Content=list;right.Children.Add(scroll);
         Grid.SetColumn(right,1);layout.Children.Add(right);layout.Children.Add(left);Grid.SetRow(layout,1);page.Children.Add(layout);
@@ -451,7 +451,7 @@ public sealed class MainWindow : Window
             var fade=new DoubleAnimation(1,0,duration);fade.Completed+=(_,_)=>snow.Children.Remove(p);p.BeginAnimation(OpacityProperty,fade);
         }
     }
-    private Button Button(string text,bool primary,System.Windows.Media.Color? accent=null)
+    private Button ActionButton(string text,bool primary,System.Windows.Media.Color? accent=null)
     {
         var color=accent ?? (primary?Purple:System.Windows.Media.Color.FromRgb(58,58,65));
         var button=new Button{Content=text,Height=primary?50:42,Padding=new Thickness(20,0,20,0),FontSize=12,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(White),Background=new SolidColorBrush(Panel),BorderBrush=new SolidColorBrush(color),BorderThickness=new Thickness(1),HorizontalAlignment=HorizontalAlignment.Left,RenderTransformOrigin=new Point(.5,.5),RenderTransform=new ScaleTransform(1,1)};
