@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using System.Windows.Data;
-using System.Runtime.InteropServices;
 using System.Windows.Shapes;
 using System.Windows.Shell;
 using System.Drawing;
@@ -29,7 +27,6 @@ using FontFamily = System.Windows.Media.FontFamily;
 using Cursors = System.Windows.Input.Cursors;
 using ImageSource = System.Windows.Media.ImageSource;
 using Point = System.Windows.Point;
-using RegistryKey = Microsoft.Win32.RegistryKey;
 using Binding = System.Windows.Data.Binding;
 using RelativeSource = System.Windows.Data.RelativeSource;
 using Image = System.Windows.Controls.Image;
@@ -39,7 +36,7 @@ namespace Nightfall;
 
 public sealed class MainWindow : Window
 {
-        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("NIGHTFALL_REGIONS_URL") ?? "https://regions.example/dropship/ips.json";
+    private static readonly string ApiUrl = Environment.GetEnvironmentVariable("NIGHTFALL_REGIONS_URL") ?? "https://regions.example/dropship/ips.json";
     private const string Prefix = "Nightfall-Temp-"; private static readonly System.Windows.Media.Color Ink=System.Windows.Media.Color.FromRgb(5,5,7),Panel=System.Windows.Media.Color.FromRgb(16,16,20),Muted=System.Windows.Media.Color.FromRgb(154,154,164),White=System.Windows.Media.Color.FromRgb(244,244,248),Purple=System.Windows.Media.Color.FromRgb(176,105,255);
     private readonly Grid root = new Grid(), content=new Grid();
     private readonly Canvas snow=new Canvas();
