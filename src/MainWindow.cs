@@ -323,7 +323,8 @@ public sealed class MainWindow : Window
         var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,MaxHeight=500,Margin=new Thickness(0,10,0,0)};var list=owList=new WrapPanel();scroll.Content=list;right.Children.Add(scroll);
         Grid.SetColumn(right,1);layout.Children.Add(right);layout.Children.Add(left);Grid.SetRow(layout,1);page.Children.Add(layout);
         SetPage(page,"overwatch-wallpaper.png");Status("Loading server regions…");
-        // A later visit replaces owList, so a load that finishes after it leaves that page's regions alone.
+        // A later visit replaces owList, so a load that finishes after it leaves that page's
+        // regions alone.
         try{var response=await http.GetStringAsync(ApiUrl);if(owList!=list)return;using var doc=JsonDocument.Parse(response);var regions=doc.RootElement.GetProperty("servers").GetProperty("overwatch");
             // Regions are keyed by "bit" when present, otherwise by the title, so two untitled or
             // duplicate keys overwrite each other in all three dictionaries. A missing "block"
